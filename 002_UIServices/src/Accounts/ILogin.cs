@@ -1,0 +1,11 @@
+namespace UIServices.Accounts
+{
+    public interface ILogin<T>
+    {
+
+        void Login(T user, bool stayConnected);
+        void SignOut();
+        T  GetLoggedUser();
+
+    }
+}

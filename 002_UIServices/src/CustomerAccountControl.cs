@@ -1,0 +1,6 @@
+namespace UIServices
+{
+    class CustomerAccountControl
+    {
+    }
+}
