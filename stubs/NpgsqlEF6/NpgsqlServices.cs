@@ -1,4 +1,4 @@
-// Stand-in EF6 provider for PostgreSQL (NuGet serves none for EF6): services, manifest, query and migration SQL,
+// Stand-in EF6 provider for PostgreSQL (none is served for EF6): services, manifest, query and migration SQL,
 // handing the wire work to Npgsql. It covers only what this project's jobs make EF produce.
 using System;
 using System.Collections.Generic;
