@@ -24,6 +24,7 @@ namespace Tests
         /// <summary>Each test starts on an empty database, made by the first start of a Context.</summary>
         public JobTests()
         {
+            NpgsqlConnection.ClearAllPools();
             Scalar("DROP DATABASE IF EXISTS hitmaps WITH (FORCE)", "postgres");
             using (var context = new Context())
                 context.Database.Initialize(true);
@@ -31,7 +32,6 @@ namespace Tests
 
         private static object Scalar(string sql, string database = "hitmaps")
         {
-            NpgsqlConnection.ClearAllPools();
             var connection = ConfigurationManager.ConnectionStrings["HitMapsDBContext"].ConnectionString;
             using (var c = new NpgsqlConnection(new NpgsqlConnectionStringBuilder(connection) { Database = database }.ConnectionString))
             {
