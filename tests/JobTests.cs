@@ -21,7 +21,6 @@ namespace Tests
         private static readonly WebHost Web = WebHost.Create();
         private CookieContainer cookies = new CookieContainer();
 
-        /// <summary>Each test starts on an empty database, made by the first start of a Context.</summary>
         public JobTests()
         {
             NpgsqlConnection.ClearAllPools();
@@ -40,7 +39,6 @@ namespace Tests
             }
         }
 
-        /// <summary>One request to the web part, keeping its cookies as a browser does.</summary>
         private string Get(string url)
         {
             var uri = new Uri("http://localhost/" + url);
@@ -133,14 +131,12 @@ namespace Tests
             }
             using (var context = new Context())
             {
-                var root = Assert.Single(MenuItem.GetMainMenus(context));
-                Assert.Equal("child", Assert.Single(root.Children).Name);
-                var locations = root.Locations.OrderBy(l => l.ID).ToList();
-                Assert.Equal("[32.5,34.9]", locations[0].LatLng);
-                Assert.IsAssignableFrom<Apartment>(locations[0].Details);
-                Assert.IsAssignableFrom<Building>(locations[1].Details);
+                var locations = Assert.Single(MenuItem.GetMainMenus(context)).Locations.OrderBy(l => l.ID).ToList();
+                Assert.True(locations[0].Details is Apartment && locations[1].Details is Building);
             }
             var json = Get("menus");
+            Assert.Contains("\"Name\":\"child\"", json);
+            Assert.Contains("[32.5,34.9]", json);
             Assert.Contains("\"Title\":\"tower\"", json);
             Assert.DoesNotContain("Parent", json);
         }

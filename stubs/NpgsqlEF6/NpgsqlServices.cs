@@ -58,7 +58,6 @@ namespace NpgsqlEF6
             OnServer(connection, "CREATE DATABASE " + Quote(connection.Database));
         }
 
-        /// <summary>Runs a command on the server's own database, with the connection's as @name.</summary>
         private static object OnServer(DbConnection connection, string sql)
         {
             var server = new NpgsqlConnectionStringBuilder(connection.ConnectionString) { Database = "postgres", Pooling = false };
@@ -286,7 +285,6 @@ namespace NpgsqlEF6
             return string.Join(", ", columns.Select(Quote));
         }
 
-        /// <summary>A column added to a table with rows takes the CLR default when it may not be null.</summary>
         private string Column(ColumnModel column, bool adding)
         {
             var value = column.DefaultValue ?? (adding && column.IsNullable == false ? column.ClrDefaultValue : null);
