@@ -82,6 +82,8 @@ namespace Tests
             Assert.Equal("UserIsNotAuntenicated", Get("login?userName=ann&password=secret"));
             Assert.Equal("Ok", LogIn("true"));
             Assert.Contains(cookies.GetCookies(new Uri("http://localhost/")).Cast<Cookie>(), c => c.Expires > DateTime.Now);
+            Scalar("UPDATE dbo.\"Users\" SET \"IsDeleted\" = true");
+            Assert.Equal("UserNotFound", Get("login?userName=ann&password=secret"));
         }
 
         [Fact]

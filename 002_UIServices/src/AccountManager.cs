@@ -31,6 +31,7 @@ namespace UIServices
 
         public eCredentialsStatus checkLoginCredentials(User user, string password)
         {
+            if (user.IsDeleted) return eCredentialsStatus.UserNotFound;
             if (!isPasswordMatch(user, password)) return eCredentialsStatus.PasswordIsNotOk;
             if (!user.IsAuturize) return eCredentialsStatus.UserIsNotAuntenicated;
             return eCredentialsStatus.Ok;
