@@ -66,10 +66,11 @@ namespace Tests
         }
 
         [Fact]
-        public void RegisterSavesAFreeNameWithItsMd5PasswordAndRefusesATakenOne()
+        public void RegisterSavesAFreeNameWithASaltedPasswordAndRefusesATakenOne()
         {
             Assert.Equal("True", Get("register?userName=ann&password=secret"));
-            Assert.Equal("5ebe2294ecd0e0f08eab7690d2a6ee69", User.GetByUserName("ann").EncPassword);
+            Get("register?userName=bob&password=secret");
+            Assert.NotEqual(User.GetByUserName("ann").EncPassword, User.GetByUserName("bob").EncPassword);
             Assert.Equal("False", Get("register?userName=ann&password=other"));
         }
 

@@ -39,8 +39,17 @@ namespace UIServices
 
         private bool isPasswordMatch(User user, string password)
         {
-
+            string[] saltAndHash = (user.EncPassword ?? "").Split(':');
+            if (saltAndHash.Length == 2) return hashPassword(password, Convert.FromBase64String(saltAndHash[0])) == user.EncPassword;
             return encryptPassword(password) == user.EncPassword;
+        }
+
+        /// <summary>PBKDF2 as "salt:hash", with a new salt unless one is given; older hashes are plain MD5.</summary>
+        private string hashPassword(string pass, byte[] salt = null)
+        {
+            if (salt == null) new RNGCryptoServiceProvider().GetBytes(salt = new byte[16]);
+            byte[] result = new Rfc2898DeriveBytes(pass, salt, 100000, HashAlgorithmName.SHA256).GetBytes(32);
+            return Convert.ToBase64String(salt) + ":" + Convert.ToBase64String(result);
         }
 
 
@@ -75,7 +84,7 @@ namespace UIServices
             {
                 if (registrationValidation(user, password))
                 {
-                    user.EncPassword = encryptPassword(password);
+                    user.EncPassword = hashPassword(password);
                     User.AddNewUser(user);
                     return true;
                 }
