@@ -152,13 +152,13 @@ namespace Tests
         }
     }
 
-    /// <summary>ASP.NET serving requests as the start does, in a domain over 003_Web, where this assembly is copied.</summary>
+    /// <summary>ASP.NET serving requests as the start does, in a domain over Web, where this assembly is copied.</summary>
     public class WebHost : MarshalByRefObject
     {
         public static WebHost Create()
         {
             var here = AppDomain.CurrentDomain.BaseDirectory;
-            var site = Path.GetFullPath(Path.Combine(here, "../../../../003_Web/"));
+            var site = Path.GetFullPath(Path.Combine(here, "../../../../Web/"));
             File.Copy(Path.Combine(here, "Tests.dll"), site + "bin/Tests.dll", true);
             return (WebHost)ApplicationHost.CreateApplicationHost(typeof(WebHost), "/", site);
         }

@@ -1,5 +1,5 @@
 #!/bin/sh
-# Builds 003_Web and serves it on 127.0.0.1:8080, nginx in front of fastcgi-mono-server4, until stopped.
+# Builds Web and serves it on 127.0.0.1:8080, nginx in front of fastcgi-mono-server4, until stopped.
 set -e
 cd "$(dirname "$0")"
 dotnet build Web.csproj
