@@ -47,11 +47,9 @@ namespace BL
         /// </summary>
         public static List<MenuItem> GetMainMenus(Context context)
         {
-            List<MenuItem> list = null;
             // Only root entries are loaded here; their children come through the lazy Children
             // property while the context is open.
-            list = context.Menus.Where(m => m.Parent == null).ToList();
-            return list;
+            return context.Menus.Where(m => m.Parent == null).ToList();
         }
 
     }
