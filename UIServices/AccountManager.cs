@@ -41,7 +41,7 @@ namespace UIServices
         {
             string[] saltAndHash = (user.EncPassword ?? "").Split(':');
             if (saltAndHash.Length == 2) return hashPassword(password, Convert.FromBase64String(saltAndHash[0])) == user.EncPassword;
-            return encryptPassword(password) == user.EncPassword;
+            return md5Hash(password) == user.EncPassword;
         }
 
         /// <summary>PBKDF2 as "salt:hash", with a new salt unless one is given; older hashes are plain MD5.</summary>
@@ -53,7 +53,7 @@ namespace UIServices
         }
 
 
-        private string encryptPassword(string pass)
+        private string md5Hash(string pass)
         {
 
             MD5 md5 = new MD5CryptoServiceProvider();
